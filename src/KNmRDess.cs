@@ -326,17 +326,17 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                // Communication failures and timeouts return 0 with the error text instead of
-                // throwing, so callers must inspect the result and p_txtError.
+                // Communication failures and timeouts return 1, the failed-login code, with the
+                // error text instead of throwing, so callers must inspect the result and p_txtError.
                 p_data_out = 0;
                 p_txtError = error.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException error)
             {
                 p_data_out = 0;
                 p_txtError = error.Message;
-                return 0;
+                return 1;
             }
             catch (Exception error)
             {
