@@ -123,7 +123,6 @@ namespace KNmRDessBD.Tests
             var filas = (object[])kNmRDess.AS_GetRecords("registros", 2, out int recsOut, 0, null, ref parametros, ref owner);
             Assert.Equal(2, recsOut);
             Assert.Equal(new object[] { 1L, "a" }, filas[0]);
-            Assert.Equal("", parametros);
 
             parametros = DBNull.Value;
             filas = (object[])kNmRDess.AS_GetRecords("registros", -1, out _, 0, "SELECT @p0", ref parametros, ref owner);
@@ -131,6 +130,7 @@ namespace KNmRDessBD.Tests
             parametros = 2;
             filas = (object[])kNmRDess.AS_GetRecords("registros", -1, out _, 0, "SELECT valor FROM registros WHERE id = @p0", ref parametros, ref owner);
             Assert.Equal(new object[] { "b" }, filas[0]);
+            Assert.Equal("", parametros);
             parametros = new object[] { 1, 3 };
             filas = (object[])kNmRDess.AS_GetRecords("registros", -1, out recsOut, 0, "SELECT id FROM registros WHERE id IN (@p0, @p1)", ref parametros, ref owner);
             Assert.Equal(2, recsOut);
