@@ -56,8 +56,11 @@ namespace AppServer
         {
             lock (conexion)
             {
+                // total_changes() before and after, as SQLite keeps the last count across a CREATE.
+                using (var cambios = new SqliteCommand("SELECT total_changes()", conexion))
                 using (var comando = new SqliteCommand(sql, conexion))
                 {
+                    long antes = (long)cambios.ExecuteScalar();
                     for (int i = 0; valores != null && i < valores.Length; i++)
                         comando.Parameters.AddWithValue("@p" + i, valores[i]);
                     using (var lector = comando.ExecuteReader())
@@ -75,7 +78,7 @@ namespace AppServer
                             }
                         }
                         lector.Close();
-                        afectadas = lector.RecordsAffected;
+                        afectadas = (int)((long)cambios.ExecuteScalar() - antes);
                         return filas;
                     }
                 }

@@ -56,7 +56,7 @@ namespace KNmRDessBD.Tests
         public void EjecutarSQL_DevuelveResultadoFilasYError()
         {
             using var kNmRDess = servidor.Conectar();
-            Consultar(kNmRDess, "CREATE TABLE clientes (id INTEGER, nombre TEXT)");
+            Assert.Equal(0, kNmRDess.EjecutarSQL(new object[] { "CREATE TABLE clientes (id INTEGER, nombre TEXT)" }, out _, out _));
             Assert.Equal(1, kNmRDess.EjecutarSQL(new object[] { "INSERT INTO clientes VALUES (@p0, @p1)", 7, "Luis" }, out _, out _));
             Assert.Equal(1, kNmRDess.EjecutarSQL(new object[] { "SELECT * FROM clientes" }, out object filas, out _));
             Assert.Equal(new object[] { 7L, "Luis" }, ((object[])filas)[0]);
