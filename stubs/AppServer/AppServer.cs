@@ -258,7 +258,7 @@ namespace AppServer
     }
 
     /// <summary>
-    /// Serializer behavior that passes object[] as a known type, which Mono takes from no attribute.
+    /// Serializer behavior that passes object[] as a known type, as Mono's dispatcher ignores [ServiceKnownType].
     /// </summary>
     class SerializadorObjetos : DataContractSerializerOperationBehavior
     {

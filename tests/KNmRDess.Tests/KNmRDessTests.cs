@@ -132,7 +132,7 @@ namespace KNmRDessBD.Tests
             Assert.Equal(new object[] { "b" }, filas[0]);
             Assert.Equal("", parametros);
             parametros = new object[] { 1, 3 };
-            filas = (object[])kNmRDess.AS_GetRecords("registros", -1, out recsOut, 0, "SELECT id FROM registros WHERE id IN (@p0, @p1)", ref parametros, ref owner);
+            kNmRDess.AS_GetRecords("registros", -1, out recsOut, 0, "SELECT id FROM registros WHERE id IN (@p0, @p1)", ref parametros, ref owner);
             Assert.Equal(2, recsOut);
         }
 
@@ -185,7 +185,7 @@ namespace KNmRDessBD.Tests
         [Fact]
         public void Dispose_CierraElCanal()
         {
-            using var kNmRDess = servidor.Conectar();
+            var kNmRDess = servidor.Conectar();
             kNmRDess.Dispose();
             var error = Assert.Throws<COMException>(() => kNmRDess.Generic(new object[] { 1 }, out _));
             Assert.Contains("ObjectDisposedException", error.Message);
