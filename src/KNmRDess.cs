@@ -67,13 +67,10 @@ namespace KNmRDessBD
                     return DBNull.Value;
                 return retorno;
             }
-            catch (TimeoutException)
+            catch (TimeoutException error)
             {
-                InicializaServer();
-                object retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (retorno == null)
-                    return DBNull.Value;
-                return retorno;
+                // The server may already have applied the delta, so a timeout is not retried.
+                throw new COMException(error.GetType().FullName + Message);
             }
 
             catch (Exception error)
@@ -537,7 +534,7 @@ namespace KNmRDessBD
         {
             try
             {
-                // The cast is repeated inside each retry block because array_values is scoped to
+                // The cast is repeated inside the retry block because array_values is scoped to
                 // the try block.
                 object[] array_values = (object[])pDataIN;
                 object[] objOUT;
@@ -553,8 +550,7 @@ namespace KNmRDessBD
             }
             catch (CommunicationException)
             {
-                // SQL execution is retried once after reconnecting and logging in again, so a
-                // statement that partly ran before the failure may run twice.
+                // SQL execution is retried once after reconnecting and logging in again.
                 InicializaServer();
                 object[] array_values = (object[])pDataIN;
                 object[] objOUT;
@@ -564,16 +560,10 @@ namespace KNmRDessBD
 
                 return resultado;
             }
-            catch (TimeoutException )
+            catch (TimeoutException error)
             {
-                InicializaServer();
-                object[] array_values = (object[])pDataIN;
-                object[] objOUT;
-                int resultado = com.EjecutarSQL(array_values, out objOUT, out pStError);
-
-                pDataOUT = objOUT;
-
-                return resultado;
+                // The server may already have run the statement, so a timeout is not retried.
+                throw new COMException(error.GetType().FullName + "  " + Message);
             }
             catch (Exception error)
             {
@@ -617,7 +607,9 @@ namespace KNmRDessBD
 
             var wrapper = new ServiceWrapper<IAppServerWcf>(valueA, valueB);
 
-            // Replaces the channel reference without closing the previous one.
+            // The previous channel, if any, is aborted before it is replaced.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com= wrapper.Channel;
         }
 

@@ -1,5 +1,9 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KNmRDessBD.Tests
@@ -20,6 +24,20 @@ namespace KNmRDessBD.Tests
             string error;
             Assert.True(kNmRDess.EjecutarSQL(sql, out filas, out error) >= 0, error);
             return (object[])filas;
+        }
+
+        /// <summary>
+        /// A statement that keeps the server busy for a few seconds; c holds the count.
+        /// </summary>
+        const string Lento = "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 20000000) ";
+
+        /// <summary>
+        /// Shortens the wait for the server's reply on the channel that kNmRDess holds.
+        /// </summary>
+        static void Esperar(KNmRDess kNmRDess, TimeSpan tiempo)
+        {
+            var canal = (IContextChannel)typeof(KNmRDess).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kNmRDess);
+            canal.OperationTimeout = tiempo;
         }
 
         [Fact]
@@ -208,6 +226,36 @@ namespace KNmRDessBD.Tests
                 propio.Iniciar();
                 Assert.Throws<COMException>(() => kNmRDess.Generic(new object[] { 1 }, out _));
                 Assert.Throws<COMException>(() => kNmRDess.AS_Execute("", "SELECT 1", ref parametros, ref owner));
+            }
+        }
+
+        [Fact]
+        public void TiempoAgotado_EjecutarSQLYAS_ApplyUpdatesSeInformanSinRepetirse()
+        {
+            // A server of its own, with every session opened first: after a call is abandoned, Mono
+            // drops the next session that is opened.
+            using (var propio = new Servidor())
+            {
+                using var kNmRDess = propio.Conectar();
+                using var ocupado = propio.Conectar();
+                using var otro = propio.Conectar();
+                Consultar(otro, "CREATE TABLE lentos (id INTEGER PRIMARY KEY, valor TEXT)");
+
+                // The statement has run on the server when its reply times out.
+                Esperar(kNmRDess, TimeSpan.FromSeconds(1));
+                var error = Assert.Throws<COMException>(() => kNmRDess.EjecutarSQL(new object[] { Lento + "INSERT INTO lentos SELECT count(*), 'sql' FROM c" }, out _, out _));
+                Assert.Contains(typeof(TimeoutException).FullName, error.Message);
+                Assert.Single(Consultar(otro, "SELECT * FROM lentos"));
+
+                // The delta is applied once the busy server gets to it, after its reply timed out.
+                var ocupacion = Task.Run(() => Consultar(ocupado, Lento + "SELECT count(*) FROM c"));
+                Thread.Sleep(500);
+                Esperar(otro, TimeSpan.FromSeconds(1));
+                object delta = new object[] { new object[] { 1, "delta" } };
+                error = Assert.Throws<COMException>(() => otro.AS_ApplyUpdates("lentos", delta, -1, out _, ref owner));
+                Assert.Contains(typeof(TimeoutException).FullName, error.Message);
+                ocupacion.Wait();
+                Assert.Equal(2, Consultar(ocupado, "SELECT * FROM lentos").Length);
             }
         }
 
