@@ -13,7 +13,7 @@ namespace KNmRDessBD
     InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IKNmRDess
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
 
@@ -37,8 +37,8 @@ namespace KNmRDessBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
 
         #region Appserver
 
@@ -584,7 +584,7 @@ namespace KNmRDessBD
         private void InicializaServer()
         {
 
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // ProgramLogin reports lost connections and timeouts through its return value and
             // p_txtError instead of throwing, so a failed reconnect is detected only by the result
             // code checked below.
@@ -600,12 +600,12 @@ namespace KNmRDessBD
         /// The two values are stored so InicializaServer can rebuild an identical channel later;
         /// this must be called before any other member, or com stays null.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_puerto = puerto;
 
-            var wrapper = new ServiceWrapper<IAppServerWcf>(valueA, valueB);
+            var wrapper = new ServiceWrapper<IAppServerWcf>(servidor, puerto);
 
             // The previous channel, if any, is aborted before it is replaced.
             if (com != null)
