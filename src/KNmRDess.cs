@@ -70,7 +70,7 @@ namespace KNmRDessBD
             catch (TimeoutException error)
             {
                 // The server may already have applied the delta, so a timeout is not retried.
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
 
             catch (Exception error)
@@ -185,8 +185,8 @@ namespace KNmRDessBD
             catch (TimeoutException error)
             {
                 // Unlike AS_GetRecords, a timeout here is not retried; the caller gets the
-                // inactivity text held in Message instead of the exception text.
-                throw new COMException(error.GetType().FullName + Message);
+                // inactivity text held in MensajeInactividad instead of the exception text.
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -213,7 +213,7 @@ namespace KNmRDessBD
 
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -239,7 +239,7 @@ namespace KNmRDessBD
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -264,7 +264,7 @@ namespace KNmRDessBD
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -290,7 +290,7 @@ namespace KNmRDessBD
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -376,11 +376,11 @@ namespace KNmRDessBD
             {
                 // Generic does not reconnect; a lost connection is reported with the inactivity
                 // text so the user logs in again.
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + Message);
+                throw new COMException(error.GetType().FullName + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -392,7 +392,7 @@ namespace KNmRDessBD
         /// Shown in place of the exception text when the channel is lost or times out in methods
         /// that do not retry.
         /// </summary>
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public DateTime BuscarFechaServidor()
         {
@@ -407,11 +407,11 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -432,11 +432,11 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -463,11 +463,11 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -492,11 +492,11 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -517,11 +517,11 @@ namespace KNmRDessBD
             }
             catch (CommunicationException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException error)
             {
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
@@ -563,7 +563,7 @@ namespace KNmRDessBD
             catch (TimeoutException error)
             {
                 // The server may already have run the statement, so a timeout is not retried.
-                throw new COMException(error.GetType().FullName + "  " + Message);
+                throw new COMException(error.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception error)
             {
