@@ -482,9 +482,7 @@ namespace KNmRDessBD
             {
                 object[] array_values = (object[])pDataIN;
 
-                int resultado = com.GenerarRMT(array_values);
-
-                return resultado;
+                return com.GenerarRMT(array_values);
             }
             catch (FaultException error)
             {
@@ -625,14 +623,14 @@ namespace KNmRDessBD
         /// </summary>
         public void Dispose()
         {
-            if ((this.com != null))
+            if (this.com != null)
             {
-                if (((IClientChannel)(this.com)).State == CommunicationState.Faulted)
+                if (((IClientChannel)this.com).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)(this.com)).Abort();
+                    ((IClientChannel)this.com).Abort();
                     return;
                 }
-                ((ICommunicationObject)(((IClientChannel)(this.com)))).Close();
+                ((IClientChannel)this.com).Close();
 
 
             }
